@@ -373,7 +373,6 @@ private volatile bool                           waitingToLeave;
 
             Client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
-            Client.SetSocketOption(SocketOptionLevel.Udp, SocketOptionName.Debug, 1);
             Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
             Client.Bind(loacalEndpoint);
             Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);

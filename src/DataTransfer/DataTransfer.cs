@@ -106,7 +106,6 @@ namespace CyviTia.Phone.Net
 			endpoint = new IPEndPoint(address, port);
 
 			sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-			sock.SetSocketOption(SocketOptionLevel.Udp, SocketOptionName.Debug, 1);
 			sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
 			sock.Bind(new IPEndPoint(IPAddress.Any, port));
 			sock.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
