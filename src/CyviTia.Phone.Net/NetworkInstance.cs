@@ -54,7 +54,7 @@ namespace CyviTia.Phone.Net
 		private void ReadFileDB()
 		{
 			byte[] hashName = new byte[512];
-			foreach (var fn in StorageFile.GetFileNames(CacheFolder + "\\*"))
+			foreach (var fn in StorageFile.GetFileNames(Path.Combine(CacheFolder, "*")))
 			{
 				using (var fs = StorageFile.OpenFile(Path.Combine(CacheFolder, fn), FileMode.Open, FileAccess.Read))
 				{
@@ -129,7 +129,8 @@ namespace CyviTia.Phone.Net
 				{
 					Name = transfer.FileName,
 					Hash = hash,
-					Length = (uint)transfer.Content.Length
+					Length = (uint)transfer.Content.Length,
+					Offset = Encoding.UTF8.GetByteCount(transfer.FileName) + 1
 				});
 			}
 

@@ -193,14 +193,14 @@ namespace CyviTia.Phone.Net
 		/// <param name="success"></param>
 		protected void FireOperationFinished(bool success)
 		{
-			spinlock.Lock();
+			System.Threading.Monitor.Enter(syncRoot);
 			if (sock != null)
 			{
 				FinishTransfer();
 				if (OpertionFinished != null)
 					OpertionFinished(this, success);
 			}
-			spinlock.Unlock();
+			System.Threading.Monitor.Exit(syncRoot);
 		}
 
 		#region send messages
