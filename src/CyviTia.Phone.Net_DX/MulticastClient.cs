@@ -371,12 +371,23 @@ private volatile bool                           waitingToLeave;
                 Client.Dispose();
             }
 
-            Client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            try
+            {
+                Client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
-            Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
-            Client.Bind(loacalEndpoint);
-            Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
-            Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(multicastIP));
+                Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
+                Client.Bind(loacalEndpoint);
+                Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
+                Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(multicastIP));
+            }
+            catch (SocketException e)
+            {
+                if (this.initializationFailed != null)
+                {
+                    this.initializationFailed(e);
+                }
+                return;
+            }
             Ready = true;
             Receive(false);
             Receive(false);
@@ -809,9 +820,20 @@ private volatile bool                           waitingToLeave;
                     return true;
                 case PacketType.DataTransferInit:
                     if (MyID == packet.SenderID) { return true; }
-                    if (FileManager.Instance.BeginDownload(packet, GetMember(packet.SenderID), this))
+                    var sender = GetMember(packet.SenderID);
+                    // FileManager is shared by every client: raise only for the download begun with this client's member.
+                    Action<Download, GroupMember> created = (download, member) =>
+                    {
+                        if (member == sender && this.downloadCreated != null)
+                        {
+                            this.downloadCreated(download, member);
+                        }
+                    };
+                    FileManager.Instance.DownloadCreated += created;
+                    if (FileManager.Instance.BeginDownload(packet, sender, this))
                     {
                     }
+                    FileManager.Instance.DownloadCreated -= created;
                     return true;
             }
             return false;
