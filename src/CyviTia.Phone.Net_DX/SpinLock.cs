@@ -6,7 +6,7 @@ namespace CyviTia.Util.Threading
     public class SpinLock
     {
         private TimeSpan waitInterval;
-        private volatile bool locked;
+        private int locked;
 
         public long WaitTicks
         {
@@ -17,20 +17,19 @@ namespace CyviTia.Util.Threading
         public SpinLock(long ticks)
         {
             WaitTicks = ticks;
-            this.locked = false;
+            this.locked = 0;
         }
 
         public void Lock()
         {
-            while(this.locked){
+            while(Interlocked.CompareExchange(ref this.locked, 1, 0) != 0){
                 Thread.Sleep(this.waitInterval);
             }
-            this.locked = true;
         }
 
         public void Unlock()
         {
-            this.locked = false;
+            Interlocked.Exchange(ref this.locked, 0);
         }
     }
 }
