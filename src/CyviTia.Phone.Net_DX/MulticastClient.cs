@@ -851,12 +851,12 @@ private volatile bool                           waitingToLeave;
                 {
                     packet.TransferID = i;
                     sendDate = DateTime.Now;
-                    Send(packet);
                     RoundTrip rt = new RoundTrip
                     {
                         sendDate = sendDate
                     };
                     this.pings.Add(i, rt);
+                    Send(packet);
                     sentPings++;
                     Thread.Sleep(10);
                 }
