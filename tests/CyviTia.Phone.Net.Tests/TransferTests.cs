@@ -36,6 +36,7 @@ namespace CyviTia.Phone.Net.Tests
                 Assert.Equal(name, download.FileName);
                 Assert.Equal("alice", sender.Name);
                 Assert.Equal(content.Length, progress);
+                FileManager.Instance.ReleaseResources();
                 var cached = FileManager.Instance.Single(f => f.Name == name);
                 Assert.Equal((uint)content.Length, cached.Length);
                 game.RunUntil(() => ReadAll(cached).SequenceEqual(content), 5);
