@@ -98,6 +98,7 @@ namespace CyviTia.Phone.Net
 			var down = new Download(new DataTransferInitPacket(dtp.Data), client);
 			down.OpertionFinished += down_OpertionFinished;
 			if (DownloadCreated != null) DownloadCreated(down, gm);
+			client.FireDownloadCreated(down, gm);
 			transfers.Add(down);
 			down.InitializeTransfer();
 			return true;

@@ -820,23 +820,23 @@ private volatile bool                           waitingToLeave;
                     return true;
                 case PacketType.DataTransferInit:
                     if (MyID == packet.SenderID) { return true; }
-                    var sender = GetMember(packet.SenderID);
-                    // FileManager is shared by every client: raise only for the download begun with this client's member.
-                    Action<Download, GroupMember> created = (download, member) =>
-                    {
-                        if (member == sender && this.downloadCreated != null)
-                        {
-                            this.downloadCreated(download, member);
-                        }
-                    };
-                    FileManager.Instance.DownloadCreated += created;
-                    if (FileManager.Instance.BeginDownload(packet, sender, this))
+                    if (FileManager.Instance.BeginDownload(packet, GetMember(packet.SenderID), this))
                     {
                     }
-                    FileManager.Instance.DownloadCreated -= created;
                     return true;
             }
             return false;
+        }
+
+        /// <summary>
+        /// Raises DownloadCreated; FileManager.BeginDownload calls it before the download starts.
+        /// </summary>
+        internal void FireDownloadCreated(Download download, GroupMember member)
+        {
+            if (this.downloadCreated != null)
+            {
+                this.downloadCreated(download, member);
+            }
         }
 
         public void PingTest()
