@@ -140,7 +140,7 @@ namespace CyviTia.Phone.Net
                         sequence = packet.Sequence;
                         this.win.SpinLock.Lock();
 
-                        if (this.win.IsInsideWindow(sequence))
+                        if (this.win.IsInsideWindow(sequence) && !this.waitForConnect.IsEnabled)
                         {
                             try
                             {

@@ -213,8 +213,8 @@ namespace CyviTia.Phone.Net
 		{
 			try
 			{
-				sock.BeginSendTo(packet.Data, 0, RawPacket.HeaderLength + packet.ContentSize,
-					SocketFlags.None, endpoint, EndSendCallback, packet);
+				sock.SendTo(packet.Data, 0, RawPacket.HeaderLength + packet.ContentSize,
+					SocketFlags.None, endpoint);
 			}
 			catch (System.Exception)
 			{

@@ -44,6 +44,32 @@ namespace CyviTia.Phone.Net.Tests
         }
 
         [Fact]
+        public void FilesOfOneAndTwoWindowsSentInTurnFinishTrueOnBothSides()
+        {
+            GameThread.Run(game =>
+            {
+                var pair = game.JoinPair("224.64.32.110", 47110);
+                foreach (var size in new[] { 300, 2 * 8 * 502 })
+                {
+                    bool? uploaded = null, downloaded = null;
+                    Action<Download, GroupMember> created = (download, member) =>
+                        download.OpertionFinished += (transfer, success) => downloaded = success;
+                    pair[1].DownloadCreated += created;
+                    var content = new byte[size];
+                    new Random().NextBytes(content);
+                    var upload = new Upload(pair[0], content, "turn-" + Guid.NewGuid() + ".bin", 8, 512, 30);
+                    upload.OpertionFinished += (transfer, success) => uploaded = success;
+                    upload.InitializeTransfer();
+                    game.RunUntil(() => uploaded != null && downloaded != null, 30);
+                    pair[1].DownloadCreated -= created;
+
+                    Assert.True(uploaded);
+                    Assert.True(downloaded);
+                }
+            });
+        }
+
+        [Fact]
         public void UploadAloneInTheGroupFinishesFalse()
         {
             GameThread.Run(game =>
@@ -72,7 +98,7 @@ namespace CyviTia.Phone.Net.Tests
                     created.OpertionFinished += (transfer, success) => downloaded = success;
                     download = created;
                 };
-                // More than one window: during its first three seconds an upload sends only the first (on NAKs).
+                // Aborted within the upload's first three seconds, while it waits for receivers and sends no data yet.
                 var content = new byte[2 * 8 * 502];
                 new Random().NextBytes(content);
                 var upload = new Upload(pair[0], content, "aborted.bin", 8, 512, 30);
