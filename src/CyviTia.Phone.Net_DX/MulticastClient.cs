@@ -419,7 +419,9 @@ private volatile bool                           waitingToLeave;
             while (waitingToLeave) Thread.Sleep(TimeSpan.FromMilliseconds(0.1));
             ReturnPacket(leave);
 
+            this.spinlock.Lock();
             Presence.Clear();
+            this.spinlock.Unlock();
             MyID = 0;
             InClub = false;
             Client.Shutdown(SocketShutdown.Both);
