@@ -482,7 +482,8 @@ private volatile bool                           waitingToLeave;
 
         private void SendUnrestricted(IMulticastPacket packet)
         {
-            Client.BeginSendTo(packet.Data, 0, packet.ContentSize + 6, SocketFlags.None, multicastEndpoint, this.sendTo, packet);
+            // Waits until the datagram is sent: callers return the packet to the pool, or change it, right after.
+            Client.BeginSendTo(packet.Data, 0, packet.ContentSize + 6, SocketFlags.None, multicastEndpoint, this.sendTo, packet).AsyncWaitHandle.WaitOne();
         }
 
         private void SendToCallback(IAsyncResult result)
