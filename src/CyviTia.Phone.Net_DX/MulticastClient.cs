@@ -419,9 +419,10 @@ private volatile bool                           waitingToLeave;
             while (waitingToLeave) Thread.Sleep(TimeSpan.FromMilliseconds(0.1));
             ReturnPacket(leave);
 
-            this.spinlock.Lock();
-            Presence.Clear();
-            this.spinlock.Unlock();
+            lock (SyncRoot)
+            {
+                Presence.Clear();
+            }
             MyID = 0;
             InClub = false;
             Client.Shutdown(SocketShutdown.Both);
@@ -506,9 +507,10 @@ private volatile bool                           waitingToLeave;
         public void SendPresenceRequest()
         {
             var request = Borrow(PacketType.PresenceRequest);
-            this.spinlock.Lock();
-            Presence.Clear();
-            this.spinlock.Unlock();
+            lock (SyncRoot)
+            {
+                Presence.Clear();
+            }
             for (int i = 0; i < RepeatTimes; i++)
             {
                 Send(request);
@@ -702,9 +704,10 @@ private volatile bool                           waitingToLeave;
         private void RemoveMember(IMulticastPacket packet)
         {
             var member = new GroupMember(packet);
-            this.spinlock.Lock();
-            Presence.Remove(member);
-            this.spinlock.Unlock();
+            lock (SyncRoot)
+            {
+                Presence.Remove(member);
+            }
             Log(string.Format("{0} ({1}) left the group={2}", member.Name, member.ID, MembersCount), "system");
         }
 
