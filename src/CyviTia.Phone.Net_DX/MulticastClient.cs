@@ -669,7 +669,15 @@ private volatile bool                           waitingToLeave;
 
         private void Log(Message m)
         {
-            Messages.Add(m);
+            // Messages changes only on the game's thread, whose Dispatcher runs this client's timers.
+            if (this.timer.Dispatcher.CheckAccess())
+            {
+                Messages.Add(m);
+            }
+            else
+            {
+                this.timer.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action<Message>(Messages.Add), m);
+            }
         }
 
         private void RegisterClient()

@@ -26,13 +26,13 @@ namespace CyviTia.Phone.Net.Tests
                 var bob = new MulticastClient(game) { ClientName = "bob" };
                 bob.GroupMembershipChanged += (client, inGroup) => joined = inGroup;
                 bob.JoinGroup("224.64.32.10", 47010);
-                game.RunUntil(() => joined && alice.Presence.Count == 2 && bob.Presence.Count == 2);
+                // What socket threads log reaches Messages on the game's next frame.
+                game.RunUntil(() => joined && alice.Presence.Count == 2 && bob.Presence.Count == 2 && alice.Messages.Any(m => m.Text.StartsWith("bob (2) joined")));
 
                 Assert.Equal(1, alice.MyID);
                 Assert.Equal(2, bob.MyID);
                 Assert.Equal(new[] { "alice", "bob" }, alice.Presence.OrderBy(m => m.ID).Select(m => m.Name));
                 Assert.Equal(new[] { "alice", "bob" }, bob.Presence.OrderBy(m => m.ID).Select(m => m.Name));
-                Assert.Contains(alice.Messages, m => m.Text.StartsWith("bob (2) joined"));
 
                 bob.JoinGroup("224.64.32.10", 47010);
                 Assert.Equal("Already joined", bob.Messages.Last().Text);

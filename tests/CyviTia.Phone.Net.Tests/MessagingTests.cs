@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace CyviTia.Phone.Net.Tests
@@ -12,18 +13,25 @@ namespace CyviTia.Phone.Net.Tests
         {
             GameThread.Run(game =>
             {
+                var gameThread = Thread.CurrentThread;
                 var early = new MulticastClient(game);
                 early.SendMessage("too early");
                 Assert.Equal("Message was not sent since you are not joined to the group", early.Messages.Last().Text);
 
                 var pair = game.JoinPair("224.64.32.40", 47040);
                 Message received = null;
-                pair[1].Messages.CollectionChanged += (sender, e) => received = (Message)e.NewItems[0];
+                Thread receivedOn = null;
+                pair[1].Messages.CollectionChanged += (sender, e) =>
+                {
+                    received = (Message)e.NewItems[0];
+                    receivedOn = Thread.CurrentThread;
+                };
                 pair[0].SendMessage("hello bob");
                 game.RunUntil(() => received != null);
 
                 Assert.Equal("hello bob", received.Text);
                 Assert.Equal("alice", received.Sender);
+                Assert.Same(gameThread, receivedOn);
             });
         }
 
