@@ -834,7 +834,16 @@ private volatile bool                           waitingToLeave;
                     return true;
                 case PacketType.DataTransferInit:
                     if (MyID == packet.SenderID) { return true; }
-                    if (FileManager.Instance.BeginDownload(packet, GetMember(packet.SenderID), this))
+                    GroupMember sender;
+                    try
+                    {
+                        sender = GetMember(packet.SenderID);
+                    }
+                    catch (ArgumentException)
+                    {
+                        return true; // not in Presence yet: nothing is downloaded from it
+                    }
+                    if (FileManager.Instance.BeginDownload(packet, sender, this))
                     {
                     }
                     return true;
