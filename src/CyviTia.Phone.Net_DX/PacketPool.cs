@@ -43,9 +43,14 @@ namespace CyviTia.Phone.Net
         public T BorrowPacket()
         {
             this.spinlock.Lock();
-            T packet = pool.Dequeue();
-            this.spinlock.Unlock();
-            return packet;
+            try
+            {
+                return pool.Dequeue();
+            }
+            finally
+            {
+                this.spinlock.Unlock();
+            }
         }
 
         public void ReturnPacket(T packet)

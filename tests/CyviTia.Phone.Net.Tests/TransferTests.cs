@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace CyviTia.Phone.Net.Tests
@@ -113,6 +114,17 @@ namespace CyviTia.Phone.Net.Tests
                 Assert.False(downloaded);
                 Assert.False(FileManager.Instance.StorageFile.FileExists(Path.Combine(FileManager.CacheFolder, download.TextHash)));
             });
+        }
+
+        [Fact]
+        public void PacketPoolStaysUsableAfterABorrowFromAnEmptyPool()
+        {
+            var pool = new PacketPool<DataTransferPacket>(1, 512, size => new DataTransferPacket(size));
+            var packet = pool.BorrowPacket();
+            Assert.Throws<InvalidOperationException>(() => pool.BorrowPacket());
+
+            Assert.True(Task.Run(() => pool.ReturnPacket(packet)).Wait(TimeSpan.FromSeconds(5)), "The pool stays locked.");
+            Assert.Same(packet, pool.BorrowPacket());
         }
 
         [Fact]
