@@ -250,6 +250,8 @@ namespace CyviTia.Phone.Net
 
         public override void Dispose()
         {
+            this.waitForConnect.Stop();
+            this.waitForConnect.Tick -= this.BeginUploading;
             base.Dispose();
             this.win.Clean();
             this.win = null;

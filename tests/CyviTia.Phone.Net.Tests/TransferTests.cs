@@ -104,15 +104,19 @@ namespace CyviTia.Phone.Net.Tests
                 new Random().NextBytes(content);
                 var upload = new Upload(pair[0], content, "aborted.bin", 8, 512, 30);
                 upload.OpertionFinished += (transfer, success) => uploaded = success;
+                var started = DateTime.Now;
                 upload.InitializeTransfer();
                 game.RunUntil(() => download != null);
 
                 upload.Abort();
+                upload.Dispose();
                 game.RunUntil(() => downloaded != null);
 
                 Assert.False(uploaded);
                 Assert.False(downloaded);
                 Assert.False(FileManager.Instance.StorageFile.FileExists(Path.Combine(FileManager.CacheFolder, download.TextHash)));
+                // The disposed upload's three seconds of waiting for receivers end without a tick.
+                game.RunUntil(() => DateTime.Now - started > TimeSpan.FromSeconds(4));
             });
         }
 
