@@ -155,6 +155,7 @@ namespace CyviTia.Phone.Net
 				}
 				catch (System.Exception)
 				{
+					if (win != null) win.SpinLock.Unlock(); // taken above, unless the window is disposed
 				}
 				retry--;
 			}
