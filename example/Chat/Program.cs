@@ -73,7 +73,7 @@ namespace Chat
                 {
                     client.UploadFile(File.ReadAllBytes(path), path);
                 }
-                catch (IOException e)
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException)
                 {
                     Console.WriteLine(e.Message);
                 }
