@@ -33,6 +33,7 @@ namespace CyviTia.Phone.Net.Tests
                 Assert.Equal(2, bob.MyID);
                 Assert.Equal(new[] { "alice", "bob" }, alice.Presence.OrderBy(m => m.ID).Select(m => m.Name));
                 Assert.Equal(new[] { "alice", "bob" }, bob.Presence.OrderBy(m => m.ID).Select(m => m.Name));
+                Assert.Contains(alice.Messages, m => m.Text.StartsWith("bob (2) joined"));
 
                 bob.JoinGroup("224.64.32.10", 47010);
                 Assert.Equal("Already joined", bob.Messages.Last().Text);
