@@ -19,92 +19,11 @@ namespace CyviTia.Phone.Net
         public const int GROUP_PORT       = 56982;
         private const string MuticastIPpattern = @"^\b(\d{3}).(\d{1,3})\.(\d{1,3})\.(\d{1,3})\b";
 
-        private event Action<Download, GroupMember> downloadCreated;
-        public  event Action<Download, GroupMember> DownloadCreated
-        {
-            add
-            {
-                Action<Download, GroupMember> current2;
-                Action<Download, GroupMember> objB = this.downloadCreated;
-                do
-                {
-                    current2 = objB;
-                    Action<Download, GroupMember> action2 = (Action<Download, GroupMember>) Delegate.Combine(current2, value);
-                    objB = Interlocked.CompareExchange<Action<Download, GroupMember>>(ref this.downloadCreated, action2, current2);
-                }
-                while (objB != current2);
-            }
-            remove
-            {
-                Action<Download, GroupMember> current2;
-                Action<Download, GroupMember> objB = this.downloadCreated;
-                do
-                {
-                    current2 = objB;
-                    Action<Download, GroupMember> action2 = (Action<Download, GroupMember>) Delegate.Remove(current2, value);
-                    objB = Interlocked.CompareExchange<Action<Download, GroupMember>>(ref this.downloadCreated, action2, current2);
-                }
-                while (objB != current2);
-            }
-        }
+        public event Action<Download, GroupMember> DownloadCreated;
 
-        private event Action<Exception> initializationFailed;
-        public  event Action<Exception> InitializationFailed
-        {
-            add
-            {
-                Action<Exception> current2;
-                Action<Exception> objB = this.initializationFailed;
-                do
-                {
-                    current2 = objB;
-                    Action<Exception> action2 = (Action<Exception>) Delegate.Combine(current2, value);
-                    objB = Interlocked.CompareExchange<Action<Exception>>(ref this.initializationFailed, action2, current2);
-                }
-                while (objB != current2);
-            }
-            remove
-            {
-                Action<Exception> current2;
-                Action<Exception> objB = this.initializationFailed;
-                do
-                {
-                    current2 = objB;
-                    Action<Exception> action2 = (Action<Exception>) Delegate.Remove(current2, value);
-                    objB = Interlocked.CompareExchange<Action<Exception>>(ref this.initializationFailed, action2, current2);
-                }
-                while (objB != current2);
-            }
-        }
+        public event Action<Exception> InitializationFailed;
         private PacketPool<IMulticastPacket>    pool;
-        private event Action<MulticastClient, bool> groupMembershipChanged;
-        public  event Action<MulticastClient, bool> GroupMembershipChanged
-        {
-            add
-            {
-                Action<MulticastClient, bool> current2;
-                Action<MulticastClient, bool> objB = this.groupMembershipChanged;
-                do
-                {
-                    current2 = objB;
-                    Action<MulticastClient, bool> action2 = (Action<MulticastClient, bool>) Delegate.Combine(current2, value);
-                    objB = Interlocked.CompareExchange<Action<MulticastClient, bool>>(ref this.groupMembershipChanged, action2, current2);
-                }
-                while (objB != current2);
-            }
-            remove
-            {
-                Action<MulticastClient, bool> current2;
-                Action<MulticastClient, bool> objB = this.groupMembershipChanged;
-                do
-                {
-                    current2 = objB;
-                    Action<MulticastClient, bool> action2 = (Action<MulticastClient, bool>) Delegate.Remove(current2, value);
-                    objB = Interlocked.CompareExchange<Action<MulticastClient, bool>>(ref this.groupMembershipChanged, action2, current2);
-                }
-                while (objB != current2);
-            }
-        }
+        public event Action<MulticastClient, bool> GroupMembershipChanged;
         private Upload                          fileUpload;
 
         private volatile bool ready;
@@ -382,9 +301,9 @@ private volatile bool                           waitingToLeave;
             }
             catch (SocketException e)
             {
-                if (this.initializationFailed != null)
+                if (this.InitializationFailed != null)
                 {
-                    this.initializationFailed(e);
+                    this.InitializationFailed(e);
                 }
                 return;
             }
@@ -426,9 +345,9 @@ private volatile bool                           waitingToLeave;
             MyID = 0;
             InClub = false;
             Client.Shutdown(SocketShutdown.Both);
-            if (this.groupMembershipChanged != null)
+            if (this.GroupMembershipChanged != null)
             {
-                this.groupMembershipChanged(this, false);
+                this.GroupMembershipChanged(this, false);
             }
         }
 
@@ -823,9 +742,9 @@ private volatile bool                           waitingToLeave;
                     if (packet.SenderID == MyID)
                     {
                         InClub = true;
-                        if (this.groupMembershipChanged != null)
+                        if (this.GroupMembershipChanged != null)
                         {
-                            this.groupMembershipChanged(this, true);
+                            this.GroupMembershipChanged(this, true);
                         }
                     }
                     return true;
@@ -856,9 +775,9 @@ private volatile bool                           waitingToLeave;
         /// </summary>
         internal void FireDownloadCreated(Download download, GroupMember member)
         {
-            if (this.downloadCreated != null)
+            if (this.DownloadCreated != null)
             {
-                this.downloadCreated(download, member);
+                this.DownloadCreated(download, member);
             }
         }
 
