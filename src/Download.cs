@@ -93,11 +93,11 @@ namespace CyviTia.Phone.Net
 
 								for (int i = 0; i < Multicast.RepeatTimes; i++)
 									Send(ack);
-								byte[] itsNice = ComputeHash();
-								bool check = itsNice.Length == hash.Length;
+								byte[] contentHash = ComputeHash();
+								bool check = contentHash.Length == hash.Length;
 								for (int i = 0; i < hash.Length && check; i++)
 								{
-									check = hash[i] == itsNice[i];
+									check = hash[i] == contentHash[i];
 								}
 								FireOperationFinished(check);
 								return; // return from this function after finish

@@ -138,7 +138,7 @@ namespace CyviTia.Phone.Net
 
         float GetSingle(ushort offset);
         
-        void SetSingle(float vlaue, int offset);
+        void SetSingle(float value, int offset);
         
         /// <summary>
         /// Gets or sets the sender of the packet.

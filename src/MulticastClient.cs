@@ -17,7 +17,7 @@ namespace CyviTia.Phone.Net
     {
         public const string GROUP_ADDRESS = "224.64.32.8";
         public const int GROUP_PORT       = 56982;
-        private const string MuticastIPpattern = @"^\b(\d{3}).(\d{1,3})\.(\d{1,3})\.(\d{1,3})\b";
+        private const string MulticastIPPattern = @"^\b(\d{3}).(\d{1,3})\.(\d{1,3})\.(\d{1,3})\b";
 
         public event Action<Download, GroupMember> DownloadCreated;
 
@@ -63,7 +63,7 @@ namespace CyviTia.Phone.Net
         private System.Windows.Threading.DispatcherTimer    pingTestTimer;
 private volatile bool                           waitingToLeave;
         private CyviTia.Util.Threading.SpinLock spinlock;
-        private IPEndPoint                      loacalEndpoint;
+        private IPEndPoint                      localEndpoint;
         private IPAddress                       multicastIP;
         private System.Windows.Threading.DispatcherTimer timer;
 
@@ -176,7 +176,7 @@ private volatile bool                           waitingToLeave;
 
         public MulticastClient(Game game)
         {
-            this.receiveAsync = new WaitCallback(param0 => this.Receive(false));
+            this.receiveAsync = new WaitCallback(state => this.Receive(false));
             Game                 = game;
             ClientName           = "Player ";
             this.spinlock        = new CyviTia.Util.Threading.SpinLock(100L);
@@ -219,17 +219,17 @@ private volatile bool                           waitingToLeave;
 
         public static bool ValidateIP(string IP)
         {
-            var m = new Regex(MuticastIPpattern);
-            var reg = m.Match( IP );
-            if( reg.Success )
+            var regex = new Regex(MulticastIPPattern);
+            var match = regex.Match( IP );
+            if( match.Success )
             {
-                int value = Int32.Parse( reg.Groups[1].Value );
+                int value = Int32.Parse( match.Groups[1].Value );
                 if( value >= 224 && value <= 239 )
                 {
                     bool valid = true;
                     for( int i = 2; i < 5 && valid; i++ )
                     {
-                        value = Int32.Parse( reg.Groups[i].Value );
+                        value = Int32.Parse( match.Groups[i].Value );
                         valid = ( value >= 0 && value <= 255 );
                     }
                     return valid;
@@ -280,9 +280,9 @@ private volatile bool                           waitingToLeave;
 
             multicastIP       = IPAddress.Parse(groupAddress);
             multicastEndpoint = new IPEndPoint(multicastIP, port);
-            if (loacalEndpoint == null)
+            if (localEndpoint == null)
             {
-                loacalEndpoint    = new IPEndPoint(IPAddress.Any, port);
+                localEndpoint    = new IPEndPoint(IPAddress.Any, port);
             }
 
             if (Client != null)
@@ -295,7 +295,7 @@ private volatile bool                           waitingToLeave;
                 Client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
 
                 Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, 1);
-                Client.Bind(loacalEndpoint);
+                Client.Bind(localEndpoint);
                 Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.MulticastTimeToLive, 1);
                 Client.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.AddMembership, new MulticastOption(multicastIP));
             }
@@ -313,9 +313,9 @@ private volatile bool                           waitingToLeave;
             postInitialization();
         }
 
-        public void SetLocalEndpoint(IPEndPoint iPEndPoint)
+        public void SetLocalEndpoint(IPEndPoint localEndpoint)
         {
-            this.loacalEndpoint = iPEndPoint;
+            this.localEndpoint = localEndpoint;
         }
 
         public void LeaveGroup()
@@ -491,7 +491,7 @@ private volatile bool                           waitingToLeave;
             if (Ready)
             {
                 var packet  = this.pool.BorrowPacket();
-                EndPoint sender = new IPEndPoint(this.loacalEndpoint.Address, this.loacalEndpoint.Port);
+                EndPoint sender = new IPEndPoint(this.localEndpoint.Address, this.localEndpoint.Port);
                 Client.BeginReceiveFrom(
                     packet.Data, 
                     0, 
@@ -511,7 +511,7 @@ private volatile bool                           waitingToLeave;
         {
             var packet = result.AsyncState as IMulticastPacket;
 
-            EndPoint sender = new IPEndPoint(loacalEndpoint .Address, loacalEndpoint .Port);
+            EndPoint sender = new IPEndPoint(localEndpoint.Address, localEndpoint.Port);
                 
             try
             {

@@ -35,8 +35,8 @@ namespace CyviTia.Phone.Net
             this.waitForConnect.Tick += this.BeginUploading;
             this.waitForConnect.Stop();
 
-            byte[] connstr = new byte[] {32, 0};
-            this.InitSocket(connstr, (ushort) (mClient.multicastEndpoint.Port + 1));
+            byte[] addressDelta = new byte[] {32, 0};
+            this.InitSocket(addressDelta, (ushort) (mClient.multicastEndpoint.Port + 1));
 
             this.FileName = name;
             this.buffer = data;
