@@ -59,8 +59,6 @@ namespace CyviTia.Phone.Net
 				{
 					// packet with a file portion was received
 					case PacketType.DataTransfer:
-						int seq = packet.Sequence;
-
 						win.SpinLock.Lock();
 
 						this.ResetRetry();

@@ -290,7 +290,7 @@ namespace CyviTia.Phone.Net
 
 		public static decimal Selector(RoundTrip rt)
 		{
-			return (decimal)rt.Time.Ticks;
+			return rt.Time.Ticks;
 		}
 		#endregion
 		public override string ToString()

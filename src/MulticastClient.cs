@@ -516,7 +516,7 @@ private volatile bool                           waitingToLeave;
             try
             {
                 Receive(false);
-                var size = Client.EndReceiveFrom(result, ref sender);
+                Client.EndReceiveFrom(result, ref sender);
             }
             catch (Exception e)
             { 
@@ -577,13 +577,11 @@ private volatile bool                           waitingToLeave;
                 catch { }
                 Log(message);
             }
-            return;
         }
 
         public void Log(string message, string sender)
         {
-            var logMessage = new Message(message, sender);
-            Log(logMessage);
+            Log(new Message(message, sender));
         }
 
         private void Log(Message m)
@@ -762,9 +760,7 @@ private volatile bool                           waitingToLeave;
                     {
                         return true; // not in Presence yet: nothing is downloaded from it
                     }
-                    if (FileManager.Instance.BeginDownload(packet, sender, this))
-                    {
-                    }
+                    FileManager.Instance.BeginDownload(packet, sender, this);
                     return true;
             }
             return false;
@@ -788,16 +784,13 @@ private volatile bool                           waitingToLeave;
                 AddUniquePacketProcessor(ProcessPing);
                 this.pings.Clear();
                 IMulticastPacket packet = Borrow(PacketType.Ping);
-                DateTime sendDate;
                 for (ushort i = 1; i < 129; i++)
                 {
                     packet.TransferID = i;
-                    sendDate = DateTime.Now;
-                    RoundTrip rt = new RoundTrip
+                    this.pings.Add(i, new RoundTrip
                     {
-                        sendDate = sendDate
-                    };
-                    this.pings.Add(i, rt);
+                        sendDate = DateTime.Now
+                    });
                     Send(packet);
                     sentPings++;
                     Thread.Sleep(10);
@@ -824,7 +817,7 @@ private volatile bool                           waitingToLeave;
                     var min = this.pings.Values.Min(selector);
                     var avg = this.pings.Values.Average(selector);
                     var result = string.Format("sent={0}, rcv={1}, lost={2}{6}max={3}, min={4}, avg={5}{6}",
-                        new object[] { sentPings, receivedPings, lost, max, min, avg, Environment.NewLine });
+                        sentPings, receivedPings, lost, max, min, avg, Environment.NewLine);
                     try
                     {
                         using (var sw = new StreamWriter(new FileStream("pingtest.log", FileMode.Append, FileAccess.Write)))

@@ -46,7 +46,7 @@ namespace CyviTia.Phone.Net
 		/// <summary>
 		/// Type of the packet
 		/// </summary>
-		public CyviTia.Phone.Net.PacketType Type
+		public PacketType Type
 		{
 			get { return (PacketType)Data[0]; }
 			set { Data[0] = (byte)value; }

@@ -6,7 +6,6 @@ namespace CyviTia.Phone.Net
     using System.Linq;
     using CyviTia.Util.Threading;
     using Microsoft.Xna.Framework;
-    using CyviTia.Phone.Net;
 
     /// <summary>
     /// Represents the window of a UDP transfer.

@@ -211,11 +211,10 @@ namespace CyviTia.Phone.Net
                 this.timerExpiration.Tick -= this.ReceiveExpired;
 
                 // Send init packet to multicast.
-                int x = 0;
                 this.Multicast.Send(dtip);
 
                 // Expect the acks.
-                for (; x < (this.Multicast.Presence.Count*2); x++)
+                for (int x = 0; x < (this.Multicast.Presence.Count*2); x++)
                 {
                     this.lastReceive = this.BeginReceive();
                 }
@@ -263,9 +262,6 @@ namespace CyviTia.Phone.Net
 
             this.ack.Clear();
             this.ack = null;
-
-
-            this.acceptedReceivers = null;
         }
 
         private static ushort TransferID = 1;
