@@ -9,7 +9,7 @@ namespace CyviTia.Phone.Net
 	public class DataTransferInitPacket : RawPacket
 	{
 		public DataTransferInitPacket(Byte senderID, UInt16 transferID, string filename) : 
-			base(PacketType.DataTransferInit, senderID, (UInt16)(RawPacket.HeaderLength + sizeof(Int32) + 20 + 2 + 2 + 2 + 2 + 2 + Encoding.UTF8.GetByteCount(filename)))
+			base(PacketType.DataTransferInit, senderID, (UInt16)(RawPacket.HeaderLength + sizeof(Int32) + FileManager.HashLength + 2 + 2 + 2 + 2 + 2 + Encoding.UTF8.GetByteCount(filename)))
 		{
 			UInt16 fileNameStart = 40;
 			byte[] fileName = Encoding.UTF8.GetBytes(filename);
@@ -18,7 +18,7 @@ namespace CyviTia.Phone.Net
 				throw new ArgumentException("Filename is too long, maximum=256", "filename");
 			Array.Copy(fileName, 0, Data, fileNameStart, fileName.Length);
 			TransferID = transferID;
-			ContentSize = (UInt16)(fileNameStart - 6 + fileName.Length);
+			ContentSize = (UInt16)(fileNameStart - RawPacket.HeaderLength + fileName.Length);
 		} // .ctor
 
 		public DataTransferInitPacket(byte[] data)
@@ -32,7 +32,7 @@ namespace CyviTia.Phone.Net
 		public Int32 FileLength
 		{
 			get { return GetInt32(RawPacket.HeaderLength); }
-			set { Array.Copy(BitConverter.GetBytes(value), 0, Data, 6, sizeof(Int32)); }
+			set { Array.Copy(BitConverter.GetBytes(value), 0, Data, RawPacket.HeaderLength, sizeof(Int32)); }
 		}
 
 		/// <summary>
@@ -42,11 +42,11 @@ namespace CyviTia.Phone.Net
 		{
 			get
 			{
-				byte[] hash = new byte[20];
-				Array.Copy(Data, 10, hash, 0, 20);
+				byte[] hash = new byte[FileManager.HashLength];
+				Array.Copy(Data, 10, hash, 0, FileManager.HashLength);
 				return hash;
 			}
-			set { Array.Copy(value, 0, Data, 10, 20); }
+			set { Array.Copy(value, 0, Data, 10, FileManager.HashLength); }
 		}
 
 		/// <summary>

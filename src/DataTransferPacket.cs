@@ -30,7 +30,7 @@ namespace CyviTia.Phone.Net
 		public Int32 Sequence
 		{
 			get { return GetInt32(RawPacket.HeaderLength); }
-			set { Array.Copy(BitConverter.GetBytes(value), 0, Data, 6, sizeof(Int32)); }
+			set { Array.Copy(BitConverter.GetBytes(value), 0, Data, RawPacket.HeaderLength, sizeof(Int32)); }
 		}
 
 		/// <summary>
@@ -38,7 +38,7 @@ namespace CyviTia.Phone.Net
 		/// </summary>
 		public void CopyContentTo(byte[] buffer)
 		{
-			Array.Copy(Data, 6 + sizeof(Int32), buffer, Sequence, ContentSize - sizeof(Int32));
+			Array.Copy(Data, RawPacket.HeaderLength + sizeof(Int32), buffer, Sequence, ContentSize - sizeof(Int32));
 		}
 
 		/// <summary>

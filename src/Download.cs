@@ -45,7 +45,7 @@ namespace CyviTia.Phone.Net
 			pool = new PacketPool<DataTransferPacket>(
 				(ushort)(((Multicast.Presence.Count * 2) + 2) * packetInWindow * retry),
 				fullPacketSize, CreatePacket);
-			win = new UDPWindow(pool, this.buffer.Length, (UInt16)(fullPacketSize - 4 - 6), packetInWindow);
+			win = new UDPWindow(pool, this.buffer.Length, (UInt16)(fullPacketSize - 4 - RawPacket.HeaderLength), packetInWindow);
 		}
 
 		protected override void ProcessPacket(DataTransferPacket packet)

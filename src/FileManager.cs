@@ -191,11 +191,11 @@ namespace CyviTia.Phone.Net
 			switch (packet.Type)
 			{
 				case PacketType.PresenceResponse:
-					Name = packet.GetText(7, (ushort)(packet.ContentSize - 1));
+					Name = packet.GetText(RawPacket.HeaderLength + 1, (ushort)(packet.ContentSize - 1));
 					break;
 				case PacketType.RegisterMember:
 				case PacketType.LeaveGroup:
-					Name = packet.GetText(6, packet.ContentSize);
+					Name = packet.GetText(RawPacket.HeaderLength, packet.ContentSize);
 					break;
 				default:
 					throw new NotSupportedException(
@@ -256,7 +256,7 @@ namespace CyviTia.Phone.Net
 		}
 		public Message(IMulticastPacket packet)
 			: this(
-				Encoding.UTF8.GetString(packet.Data, 6, packet.ContentSize),
+				Encoding.UTF8.GetString(packet.Data, RawPacket.HeaderLength, packet.ContentSize),
 				packet.Sender.ToString())
 		{ }
 

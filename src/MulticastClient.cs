@@ -181,7 +181,7 @@ private volatile bool                           waitingToLeave;
             ClientName           = "Player ";
             this.spinlock        = new CyviTia.Util.Threading.SpinLock(100L);
             
-            this.pool            = new PacketPool<IMulticastPacket>(1024, 512, size => new RawPacket(size));
+            this.pool            = new PacketPool<IMulticastPacket>(1024, RawPacket.MAX_PACKET_SIZE, size => new RawPacket(size));
 
             Presence             = new ObservableCollection<GroupMember>();
             Messages             = new ObservableCollection<Message>();
@@ -328,7 +328,7 @@ private volatile bool                           waitingToLeave;
             Ready = false;
             
             var leave = Borrow(PacketType.LeaveGroup);
-            leave.ContentSize = (ushort)Encoding.UTF8.GetBytes(ClientName, 0, ClientName .Length, leave.Data, 6);
+            leave.ContentSize = (ushort)Encoding.UTF8.GetBytes(ClientName, 0, ClientName.Length, leave.Data, RawPacket.HeaderLength);
             for (int i = 0; i < RepeatTimes; i++)
             {
                 SendUnrestricted(leave);
@@ -376,15 +376,15 @@ private volatile bool                           waitingToLeave;
         private void SendTextData(IMulticastPacket packet, string data)
         {
             var buffer = Encoding.UTF8.GetBytes(data);
-            if (buffer.Length <= 506)
+            if (buffer.Length <= RawPacket.MAX_PACKET_SIZE - RawPacket.HeaderLength)
             {
                 packet.ContentSize = (ushort)buffer.Length;
             }
             else
             {
-                packet.ContentSize = 506;
+                packet.ContentSize = RawPacket.MAX_PACKET_SIZE - RawPacket.HeaderLength;
             }
-            Array.Copy(buffer, 0, packet.Data, 6, packet.ContentSize);
+            Array.Copy(buffer, 0, packet.Data, RawPacket.HeaderLength, packet.ContentSize);
             Send(packet);
         }
 
@@ -403,7 +403,7 @@ private volatile bool                           waitingToLeave;
         private void SendUnrestricted(IMulticastPacket packet)
         {
             // Waits until the datagram is sent: callers return the packet to the pool, or change it, right after.
-            Client.BeginSendTo(packet.Data, 0, packet.ContentSize + 6, SocketFlags.None, multicastEndpoint, this.sendTo, packet).AsyncWaitHandle.WaitOne();
+            Client.BeginSendTo(packet.Data, 0, packet.ContentSize + RawPacket.HeaderLength, SocketFlags.None, multicastEndpoint, this.sendTo, packet).AsyncWaitHandle.WaitOne();
         }
 
         private void SendToCallback(IAsyncResult result)
@@ -474,9 +474,9 @@ private volatile bool                           waitingToLeave;
                 return;
             }
             var response        = Borrow(PacketType.PresenceResponse);
-            response.Data[6]    = MembersCount;
+            response.Data[RawPacket.HeaderLength] = MembersCount;
             response.ContentSize= 1;
-            response.ContentSize += (ushort)Encoding.UTF8.GetBytes(ClientName, 0, ClientName.Length, response.Data, 7);
+            response.ContentSize += (ushort)Encoding.UTF8.GetBytes(ClientName, 0, ClientName.Length, response.Data, RawPacket.HeaderLength + 1);
             SendUnrestricted(response);
             ReturnPacket(response); 
         }
@@ -619,7 +619,7 @@ private volatile bool                           waitingToLeave;
             }
 
             var register = Borrow(PacketType.RegisterMember);
-            register.ContentSize = (ushort)Encoding.UTF8.GetBytes(ClientName, 0, ClientName.Length, register.Data, 6);
+            register.ContentSize = (ushort)Encoding.UTF8.GetBytes(ClientName, 0, ClientName.Length, register.Data, RawPacket.HeaderLength);
             
             for (uniquefier = 0; uniquefier < RepeatTimes; uniquefier++)
                 Send(register);
@@ -852,7 +852,7 @@ private volatile bool                           waitingToLeave;
 
         public void UploadFile(byte[] buffer, string filename)
         {
-            this.fileUpload = new Upload(this, buffer, Path.GetFileName(filename), 8, 512, 30);
+            this.fileUpload = new Upload(this, buffer, Path.GetFileName(filename), 8, RawPacket.MAX_PACKET_SIZE, 30);
             this.fileUpload.InitializeTransfer();
         }
     }

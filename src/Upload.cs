@@ -46,7 +46,7 @@ namespace CyviTia.Phone.Net
             this.fullPacketSize = fullPacketSize;
             this.pool = new PacketPool<DataTransferPacket>((ushort) (Multicast.Presence.Count*3*packetsInWindow*4),
                 fullPacketSize, CreatePacket);
-            this.win = new UDPWindow(this.pool, this.buffer.Length, (ushort) (fullPacketSize - 4 - 6),
+            this.win = new UDPWindow(this.pool, this.buffer.Length, (ushort) (fullPacketSize - 4 - RawPacket.HeaderLength),
                 packetsInWindow);
         }
 
